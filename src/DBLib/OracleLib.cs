@@ -59,7 +59,7 @@ namespace cz.belletix.db {
                 ") originalQ order by " + orderby + ") sortedQ) where rn between @aRowFrom and @aRowTo order by rn";
             if (pc == null) pc = new ParameterCollection(this);
             pc.Add("aRowFrom", rowFrom);
-            pc.Add("aRowTo", rowFrom + rowCount);
+            pc.Add("aRowTo", rowFrom + rowCount - 1);
 
             return GetDataTable(s, pc);
         }

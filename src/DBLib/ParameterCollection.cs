@@ -283,7 +283,7 @@ namespace cz.belletix.db
             }
             else if (valType == typeof(byte[]))
             {
-                return this.Add(name, (byte[])value);
+                return this.Add(name, value as byte[]);
             }
             else
             {

@@ -25,7 +25,7 @@ namespace cz.belletix.db {
                 ") innerQ) rows where rnum between @aRowFrom and @aRowTo order by rnum";
             if (pc == null) pc = new ParameterCollection(this);
             pc.Add("aRowFrom", rowFrom);
-            pc.Add("aRowTo", rowFrom + rowCount);
+            pc.Add("aRowTo", rowFrom + rowCount - 1);
 
             return GetDataTable(s, pc);
         }

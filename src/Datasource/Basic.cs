@@ -101,6 +101,7 @@ namespace cz.belletix.db.Condition
         }
         protected override string GetTerm()
         {
+            if (Conditions.Count == 0) return "";
             StringBuilder sql = new StringBuilder();
             sql.Append("(");
             string M="";
@@ -131,6 +132,7 @@ namespace cz.belletix.db.Condition
         }
         protected override string GetTerm()
         {
+            if (Conditions.Count == 0) return "";
             StringBuilder sql = new StringBuilder();
             sql.Append("(");
             string M = "";

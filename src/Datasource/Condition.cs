@@ -43,5 +43,11 @@ namespace cz.belletix.db.Condition
                 return " (" + SubSelect + term + (IsSubSelect ? ")" : "") + ") ";
             return "";
         }
+
+        // the hash code is part of parameter names, so it must not be negative
+        public override int GetHashCode()
+        {
+            return base.GetHashCode() & int.MaxValue;
+        }
     }
 }

@@ -72,7 +72,7 @@ namespace cz.belletix.db
                 pc.AddLong("ticks", P[1]);
                 pc.AddString("operation", P[2]);
                 pc.AddLong("iduser", P[3]);
-                pc.Add("time", Decimal.Parse(P[4], CultureInfo.InvariantCulture));
+                pc.Add("time", Decimal.Parse(P[4], NumberStyles.Float, CultureInfo.InvariantCulture));
                 pc.Add("sql", P[5]);
                 pc.Add("pc", P[6]);
                 pc.Add("exception", P[7]);

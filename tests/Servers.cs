@@ -1,0 +1,27 @@
+using cz.belletix.db;
+
+namespace DBLib.Tests
+{
+    // The stand-in servers that stubs/start.sh starts on this machine.
+    static class Servers
+    {
+        public const string Oracle = "Data Source=127.0.0.1;Port=3306;User Id=dblib;Password=dblib;Database=dblib";
+
+        public static cz.belletix.db.DBLib Open(string provider) => cz.belletix.db.DBLib.CreateDBLib(provider, "", Oracle);
+
+        // a fresh table of items (id, name, amount, created, parent_id) holding the given rows
+        public static void Items(cz.belletix.db.DBLib db, string table, params (long id, string name, long? parent)[] rows)
+        {
+            db.ExecuteNonQuery("drop table if exists " + table);
+            db.ExecuteNonQuery("create table " + table + " (id number(19) primary key, name varchar2(100), amount number(12, 2), created date, parent_id number(19), data blob)");
+            foreach (var row in rows)
+            {
+                var pc = new ParameterCollection(db);
+                pc.Add("id", row.id);
+                pc.Add("name", row.name);
+                pc.AddLong("parent", row.parent);
+                db.ExecuteNonQuery("insert into " + table + " (id, name, parent_id) values (@id, @name, @parent)", pc);
+            }
+        }
+    }
+}
