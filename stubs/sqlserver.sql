@@ -1,0 +1,14 @@
+-- The stand-in SQL Server database (PostgreSQL behind stubs/SqlServer): the objects DBLib expects to find there,
+-- and the T-SQL built-ins that SQLLib's own SQL uses. Run as the postgres superuser.
+select 'create role dblib login password ''dblib''' where not exists (select from pg_roles where rolname = 'dblib') \gexec
+select 'create database dblib owner dblib' where not exists (select from pg_database where datname = 'dblib') \gexec
+\connect dblib
+set role dblib;
+
+create table if not exists trace (created timestamp, name varchar(200), message text, hash bigint, ticks bigint,
+    operation varchar(200), iduser bigint, time numeric(20, 6), sql text, pc text, exception text);
+create sequence if not exists id_gen_seq;
+
+create or replace function id_gen(aENTITY text, aOBJECT text) returns bigint language sql as $$ select nextval('id_gen_seq') $$;
+create or replace function getdate() returns timestamp language sql as $$ select clock_timestamp()::timestamp $$;
+create or replace function isnull(a anycompatible, b anycompatible) returns anycompatible language sql as $$ select coalesce(a, b) $$;

@@ -1,0 +1,107 @@
+using System;
+using System.Data;
+using System.Diagnostics;
+using System.Linq;
+using cz.belletix.db;
+using Xunit;
+using static DBLib.Tests.OracleJobsTests;
+
+namespace DBLib.Tests
+{
+    // Where SQLLib's code differs from OracleLib's, against the SQL Server stand-in.
+    public class SqlServerTests
+    {
+        readonly cz.belletix.db.DBLib db = Servers.Open("MSSQL");
+
+        [Fact]
+        public void RewritesColonBindsAndArrays()
+        {
+            Assert.IsType<SQLLib>(db);
+            Servers.Items(db, "ms_read", (1, "a", null), (2, "b", null), (3, "c", null));
+            var pc = new ParameterCollection(db);
+            pc.AddArray("ids", 1L, 3L);
+            pc.Add("name", "c");
+            Assert.Equal(new[] { 1L }, Ids(db, "select id from ms_read where id in (:ids) and name <> :name", pc));
+        }
+
+        [Fact]
+        public void ReadsOnePage()
+        {
+            Servers.Items(db, "ms_page", (1, "e", null), (2, "d", null), (3, "c", null), (4, "b", null), (5, "a", null));
+            DataTable page = db.GetDataTable("select id, name from ms_page", null, "name", 2, 3);
+            Assert.Equal(new[] { "b", "c", "d" }, page.Rows.Cast<DataRow>().Select(r => (string)r["name"]));
+        }
+
+        [Fact]
+        public void GetsNewIdsAndDatabaseTime()
+        {
+            long first = db.IdGen("ms_items", "Item");
+            Assert.True(db.IdGen("ms_items", null) > first);
+            Assert.True(Math.Abs((db.GetDatabaseTime() - DateTime.Now).TotalMinutes) < 5);
+            db.BeginTransaction();
+            DateTime inTransaction = db.GetDatabaseTime();
+            System.Threading.Thread.Sleep(1100);
+            Assert.Equal(inTransaction, db.GetDatabaseTime());
+            db.CommitTransaction();
+            Assert.True(db.GetDatabaseTime() > inTransaction);
+        }
+
+        [Fact]
+        public void RollsBackAndCommitsChanges()
+        {
+            Servers.Items(db, "ms_change");
+            db.BeginTransaction();
+            db.ExecuteNonQuery("insert into ms_change (id, name) values (1, 'rolled back')");
+            db.RollbackTransaction();
+            db.BeginTransaction();
+            Assert.Equal(1, db.ExecuteNonQuery("insert into ms_change (id, name) values (@id, @name)", Params(db, "id", 2L).With("name", "kept")));
+            db.CommitTransaction();
+            Assert.Equal("kept", db.GetResult("select name from ms_change", null));
+
+            db.BeginTransaction();
+            var ex = Assert.Throws<DBLibException>(() => db.ExecuteNonQuery("insert into ms_change (id) values (2)"));
+            Assert.Contains("duplicate key", ex.Message);
+            Assert.False(db.IsTransactionOpen);
+            Assert.Equal(1, db.GetLongResult("select count(*) from ms_change", null));
+        }
+
+        [Fact]
+        public void ReadsTreeFromStartValue()
+        {
+            Servers.Items(db, "ms_tree", (1, "root", null), (2, "b", 1), (3, "a", 1), (4, "b1", 2), (5, "other", null));
+            DataTable tree = db.GetHierarchy("select id, name, parent_id from ms_tree", null, "order by name", "id", "parent_id", 1L);
+            Assert.Equal(new[] { "1 root", "2 a", "2 b", "3 b1" }, Lines(tree));
+        }
+
+        [Fact]
+        public void TracesIntoTraceTable()
+        {
+            var traced = Servers.Open("MSSQL");
+            string name = "ms" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var listener = new DatabaseTraceListener(db, name);
+            Trace.Listeners.Add(listener);
+            try
+            {
+                traced.IsTrace = true;
+                traced.GetResult("select 1", null);
+                listener.WriteLine("free text");
+            }
+            finally
+            {
+                Trace.Listeners.Remove(listener);
+            }
+            DataTable rows = db.GetDataTable("select operation, sql, message, created from trace where name = @name", Params(db, "name", name));
+            Assert.Contains(rows.Rows.Cast<DataRow>(), r => r["operation"].Equals("GetResult") && r["sql"].Equals("select 1"));
+            Assert.Contains(rows.Rows.Cast<DataRow>(), r => r["message"].Equals("free text") && r["created"] is DateTime);
+        }
+    }
+
+    static class ParameterCollectionExtensions
+    {
+        public static ParameterCollection With(this ParameterCollection pc, string name, object value)
+        {
+            pc.Add(name, value);
+            return pc;
+        }
+    }
+}
