@@ -20,6 +20,8 @@ namespace cz.belletix.isor.Frame
         public static void InitConnectionString()
         {
             connectionString = ConfigurationManager.ConnectionStrings["ESSRCB"].ConnectionString;
+            connectionStringRtl = ConfigurationManager.ConnectionStrings["ISOR_RTL"].ConnectionString;
+            connectionStringTS = ConfigurationManager.ConnectionStrings["ISOR_TS"].ConnectionString;
         }
 
         public static OracleConnection GetConnection() {
