@@ -5,7 +5,7 @@ using System.Linq;
 using cz.belletix.db;
 using cz.belletix.db.Condition;
 using Xunit;
-using static DBLib.Tests.OracleJobsTests;
+using static DBLib.Tests.JobsTests;
 
 namespace DBLib.Tests
 {

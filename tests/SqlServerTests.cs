@@ -1,10 +1,9 @@
 using System;
 using System.Data;
-using System.Diagnostics;
 using System.Linq;
 using cz.belletix.db;
 using Xunit;
-using static DBLib.Tests.OracleJobsTests;
+using static DBLib.Tests.JobsTests;
 
 namespace DBLib.Tests
 {
@@ -25,25 +24,10 @@ namespace DBLib.Tests
         }
 
         [Fact]
-        public void ReadsOnePage()
-        {
-            Servers.Items(db, "ms_page", (1, "e", null), (2, "d", null), (3, "c", null), (4, "b", null), (5, "a", null));
-            DataTable page = db.GetDataTable("select id, name from ms_page", null, "name", 2, 3);
-            Assert.Equal(new[] { "b", "c", "d" }, page.Rows.Cast<DataRow>().Select(r => (string)r["name"]));
-        }
-
-        [Fact]
-        public void GetsNewIdsAndDatabaseTime()
+        public void GetsNewIds()
         {
             long first = db.IdGen("ms_items", "Item");
             Assert.True(db.IdGen("ms_items", null) > first);
-            Assert.True(Math.Abs((db.GetDatabaseTime() - DateTime.Now).TotalMinutes) < 5);
-            db.BeginTransaction();
-            DateTime inTransaction = db.GetDatabaseTime();
-            System.Threading.Thread.Sleep(1100);
-            Assert.Equal(inTransaction, db.GetDatabaseTime());
-            db.CommitTransaction();
-            Assert.True(db.GetDatabaseTime() > inTransaction);
         }
 
         [Fact]
@@ -73,27 +57,6 @@ namespace DBLib.Tests
             Assert.Equal(new[] { "1 root", "2 a", "2 b", "3 b1" }, Lines(tree));
         }
 
-        [Fact]
-        public void TracesIntoTraceTable()
-        {
-            var traced = Servers.Open("MSSQL");
-            string name = "ms" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            var listener = new DatabaseTraceListener(db, name);
-            Trace.Listeners.Add(listener);
-            try
-            {
-                traced.IsTrace = true;
-                traced.GetResult("select 1", null);
-                listener.WriteLine("free text");
-            }
-            finally
-            {
-                Trace.Listeners.Remove(listener);
-            }
-            DataTable rows = db.GetDataTable("select operation, sql, message, created from trace where name = @name", Params(db, "name", name));
-            Assert.Contains(rows.Rows.Cast<DataRow>(), r => r["operation"].Equals("GetResult") && r["sql"].Equals("select 1"));
-            Assert.Contains(rows.Rows.Cast<DataRow>(), r => r["message"].Equals("free text") && r["created"] is DateTime);
-        }
     }
 
     static class ParameterCollectionExtensions

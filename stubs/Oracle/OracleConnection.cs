@@ -14,7 +14,7 @@ namespace System.Data.OracleClient
             Inner = new MySqlConnection(builder.ConnectionString);
         }
 
-        public override string ConnectionString { get => Inner.ConnectionString; set => Inner.ConnectionString = value; }
+        public override string ConnectionString { get => Inner.ConnectionString; set => throw new NotSupportedException(); }
         public override string Database => Inner.Database;
         public override string DataSource => Inner.DataSource;
         public override string ServerVersion => Inner.ServerVersion;

@@ -205,7 +205,7 @@ class TdsWriter
         writer.Write((ushort)reader.FieldCount);
         for (int i = 0; i < reader.FieldCount; i++)
         {
-            types[i] = reader.GetFieldType(i);
+            types[i] = reader.GetFieldType(i) == typeof(DateOnly) ? typeof(DateTime) : reader.GetFieldType(i);
             scales[i] = Scale(rows.Select(r => r[i]));
             writer.Write(0);
             writer.Write((ushort)1);
@@ -267,6 +267,7 @@ class TdsWriter
                 writer.Write((byte)(v < 0 ? 0 : 1));
                 writer.Write(bytes);
                 break;
+            case DateOnly v: Value(type, scale, v.ToDateTime(TimeOnly.MinValue)); break;
             case DateTime v:
                 if (v.Kind == DateTimeKind.Utc) v = v.ToLocalTime();
                 writer.Write((byte)8);

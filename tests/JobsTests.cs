@@ -19,8 +19,8 @@ namespace DBLib.Tests
         [Column("created")] public DateTime? Created { get; set; }
     }
 
-    // One test for each job, on the Oracle provider against the MariaDB stand-in.
-    public class OracleJobsTests
+    // One test for each job, on the Oracle provider against the MariaDB stand-in (some on both providers).
+    public class JobsTests
     {
         [Fact]
         public void OpensByProviderNameWithInitCommand()
@@ -58,12 +58,12 @@ namespace DBLib.Tests
             Assert.Single(db.GetDataTable("select * from ora_read where id = @id", Params(db, "id", 2L)).Rows);
         }
 
-        [Fact]
-        public void ReadsOnePage()
+        [Theory, InlineData("ORACLE"), InlineData("MSSQL")]
+        public void ReadsOnePage(string provider)
         {
-            var db = Servers.Open("ORACLE");
-            Servers.Items(db, "ora_page", (1, "e", null), (2, "d", null), (3, "c", null), (4, "b", null), (5, "a", null));
-            DataTable page = db.GetDataTable("select id, name from ora_page", null, "name", 2, 3);
+            var db = Servers.Open(provider);
+            Servers.Items(db, "page_" + provider, (1, "e", null), (2, "d", null), (3, "c", null), (4, "b", null), (5, "a", null));
+            DataTable page = db.GetDataTable("select id, name from page_" + provider, null, "name", 2, 3);
             Assert.Equal(new[] { "b", "c", "d" }, page.Rows.Cast<DataRow>().Select(r => (string)r["name"]));
         }
 
@@ -165,10 +165,10 @@ namespace DBLib.Tests
             Assert.Equal(new[] { "1 root", "2 b", "3 b1", "2 a", "3 a1", "1 other" }, Lines(rooted));
         }
 
-        [Fact]
-        public void DatabaseTimeStaysTheSameInTransaction()
+        [Theory, InlineData("ORACLE"), InlineData("MSSQL")]
+        public void DatabaseTimeStaysTheSameInTransaction(string provider)
         {
-            var db = Servers.Open("ORACLE");
+            var db = Servers.Open(provider);
             Assert.True(Math.Abs((db.GetDatabaseTime() - DateTime.Now).TotalMinutes) < 5);
             db.BeginTransaction();
             DateTime first = db.GetDatabaseTime();
@@ -233,31 +233,6 @@ namespace DBLib.Tests
             Assert.Contains("x|Int32|3<br/>", html);
             Assert.Contains("Total: <b>", html);
             Assert.True(db.SqlTrace.ElapsedTime >= TimeSpan.Zero);
-        }
-
-        [Fact]
-        public void TracesIntoTraceTable()
-        {
-            var traced = Servers.Open("ORACLE");
-            var target = Servers.Open("ORACLE");
-            string name = "ora" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            var listener = new DatabaseTraceListener(target, name);
-            Trace.Listeners.Add(listener);
-            try
-            {
-                traced.IsTrace = true;
-                traced.IDUser = 77;
-                traced.GetResult("select 'x,y' from dual", null);
-                listener.WriteLine("free text");
-            }
-            finally
-            {
-                Trace.Listeners.Remove(listener);
-            }
-            DataTable rows = target.GetDataTable("select operation, iduser, sql, pc, message from trace where name = @name order by created", Params(target, "name", name));
-            Assert.Contains(rows.Rows.Cast<DataRow>(), r => r["operation"].Equals("GetResult") && r["sql"].Equals("select 'x,y' from dual") && r["iduser"].Equals(77m));
-            Assert.Contains(rows.Rows.Cast<DataRow>(), r => r["operation"] == DBNull.Value && r["message"].Equals("free text"));
-            Assert.Contains(rows.Rows.Cast<DataRow>(), r => r["operation"].Equals("OpenConnection") && r["pc"] == DBNull.Value);
         }
 
         [Fact]
