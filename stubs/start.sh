@@ -18,7 +18,7 @@ mariadb-admin ping --silent >/dev/null 2>&1 || service mariadb start
 mariadb < oracle.sql
 
 pg_isready -q -h 127.0.0.1 || service postgresql start
-until pg_isready -q -h 127.0.0.1; do sleep 1; done
+for _ in $(seq 30); do pg_isready -q -h 127.0.0.1 && break; sleep 1; done
 PGOPTIONS="-c client_min_messages=warning" runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 < sqlserver.sql
 
 listening() { (echo > /dev/tcp/127.0.0.1/14330) 2>/dev/null; }
