@@ -190,12 +190,13 @@ namespace DBLib.Tests
             pc.AddLanguageCode("lang");
             pc.AddDatabaseTime("now");
             Assert.Equal("n|Int32|5", pc.ToString().Split(new[] { "\r\n" }, StringSplitOptions.None)[0]);
-            Assert.Equal("5,1,1,2,cs,1", db.GetResult("select concat_ws(',', @n, coalesce(@empty, 1), @ids, @lang, case when @now is not null then 1 end) from dual", pc));
+            string sql = "select concat_ws(',', @n, coalesce(@empty, 1), @ids, @lang, case when @now is not null then 1 end) from dual";
+            Assert.Equal("5,1,1,2,cs,1", db.GetResult(sql, pc));
             Assert.Equal(pc.GetSerialized(), pc.Clone().GetSerialized());
             var copy = new ParameterCollection(db);
             copy.FillFromSerialized(pc.GetSerialized());
             Assert.Equal(pc.GetSerialized(), copy.GetSerialized());
-            Assert.Equal("5,1,1,2,cs,1", db.GetResult("select concat_ws(',', @n, coalesce(@empty, 1), @ids, @lang, case when @now is not null then 1 end) from dual", copy));
+            Assert.Equal("5,1,1,2,cs,1", db.GetResult(sql, copy));
         }
 
         [Fact]
