@@ -1,4 +1,3 @@
-using System;
 using System.Data;
 using System.Linq;
 using cz.belletix.db;
@@ -38,7 +37,9 @@ namespace DBLib.Tests
             db.ExecuteNonQuery("insert into ms_change (id, name) values (1, 'rolled back')");
             db.RollbackTransaction();
             db.BeginTransaction();
-            Assert.Equal(1, db.ExecuteNonQuery("insert into ms_change (id, name) values (@id, @name)", Params(db, "id", 2L).With("name", "kept")));
+            ParameterCollection pc = Params(db, "id", 2L);
+            pc.Add("name", "kept");
+            Assert.Equal(1, db.ExecuteNonQuery("insert into ms_change (id, name) values (@id, @name)", pc));
             db.CommitTransaction();
             Assert.Equal("kept", db.GetResult("select name from ms_change", null));
 
@@ -55,16 +56,6 @@ namespace DBLib.Tests
             Servers.Items(db, "ms_tree", (1, "root", null), (2, "b", 1), (3, "a", 1), (4, "b1", 2), (5, "other", null));
             DataTable tree = db.GetHierarchy("select id, name, parent_id from ms_tree", null, "order by name", "id", "parent_id", 1L);
             Assert.Equal(new[] { "1 root", "2 a", "2 b", "3 b1" }, Lines(tree));
-        }
-
-    }
-
-    static class ParameterCollectionExtensions
-    {
-        public static ParameterCollection With(this ParameterCollection pc, string name, object value)
-        {
-            pc.Add(name, value);
-            return pc;
         }
     }
 }
