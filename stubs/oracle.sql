@@ -17,6 +17,14 @@ begin
 end;
 $$
 
+-- the format elements dd, mm, yyyy, hh24, mi and ss
+create or replace function to_date(p_value varchar2, p_format varchar2) return date as
+begin
+    return str_to_date(p_value, replace(replace(replace(replace(replace(replace(lower(p_format),
+        'yyyy', '%Y'), 'hh24', '%H'), 'mi', '%i'), 'mm', '%m'), 'dd', '%d'), 'ss', '%s'));
+end;
+$$
+
 -- what ALTER SESSION and DBMS_APPLICATION_INFO set is kept per session, and read back by sys_context
 create or replace procedure set_session_value(p_name varchar2, p_value varchar2) as
 begin

@@ -189,6 +189,9 @@ namespace DBLib.Tests
             pc.AddArray("ids", 1L, 2L);
             pc.AddLanguageCode("lang");
             pc.AddDatabaseTime("now");
+            pc.Add("m", 3.25m);
+            pc.Add("d", 2.5d);
+            pc.Add("bytes", new byte[] { 1, 2 });
             Assert.Equal("n|Int32|5", pc.ToString().Split(new[] { "\r\n" }, StringSplitOptions.None)[0]);
             string sql = "select concat_ws(',', @n, coalesce(@empty, 1), @ids, @lang, case when @now is not null then 1 end) from dual";
             Assert.Equal("5,1,1,2,cs,1", db.GetResult(sql, pc));
@@ -196,6 +199,7 @@ namespace DBLib.Tests
             var copy = new ParameterCollection(db);
             copy.FillFromSerialized(pc.GetSerialized());
             Assert.Equal(pc.GetSerialized(), copy.GetSerialized());
+            Assert.Equal(pc.ToString(), copy.ToString());
             Assert.Equal("5,1,1,2,cs,1", db.GetResult(sql, copy));
         }
 
@@ -259,15 +263,21 @@ namespace DBLib.Tests
         }
 
 #pragma warning disable 618
-        [Fact]
-        public void GivesProviderSqlPieces()
+        [Theory, InlineData("ORACLE"), InlineData("MSSQL")]
+        public void GivesProviderSqlPieces(string provider)
         {
-            var db = Servers.Open("ORACLE");
-            Assert.Equal("ab", db.GetResult("select " + db.GetConcatString("'a'", "'b'") + " from dual", null));
-            Assert.Equal("sysdate", db.GetSYSDATE());
-            Assert.Equal("sysdate+5/24/60/60", db.GetSYSDATE(5));
-            Assert.Equal("to_date('04.03.2026 05:06:07', 'dd.mm.yyyy hh24:mi:ss')", db.GetDateStringFormat(new DateTime(2026, 3, 4, 5, 6, 7)));
-            Assert.Equal("it''s", db.ConvertToStringDB("it's"));
+            var db = Servers.Open(provider);
+            string dual = db is OracleLib ? " from dual" : "";
+            Servers.Items(db, "pieces_" + provider, (1, "Brno", null));
+            Assert.Equal("Brno-Brno", db.GetResult("select " + db.GetConcatString("name", "'-'", "name") + " from pieces_" + provider, null));
+            DataRow row = db.GetDataTable("select " + db.GetSYSDATE() + " now, " + db.GetSYSDATE(5) + " later, " + db.GetSYSDATE() + " + 1 tomorrow, "
+                + db.GetDateStringFormat(new DateTime(2024, 2, 29, 13, 14, 15)) + " given, '" + db.ConvertToStringDB("it's") + "' quoted" + dual, null).Rows[0];
+            DateTime now = (DateTime)row["now"];
+            // T-SQL's 5/24/60/60 is 0 days
+            Assert.InRange(((DateTime)row["later"] - now).TotalSeconds, provider == "ORACLE" ? 5 : 0, provider == "ORACLE" ? 6 : 1);
+            Assert.InRange(((DateTime)row["tomorrow"] - now).TotalHours, 24, 24.001);
+            Assert.Equal(new DateTime(2024, 2, 29, 13, 14, 15), row["given"]);
+            Assert.Equal("it's", row["quoted"]);
         }
 #pragma warning restore 618
 

@@ -11,8 +11,10 @@ namespace System.Data.OracleClient
 {
     public class OracleCommand : DbCommand
     {
-        // string literals and quoted names are kept; ":name" becomes "@name"; words that MariaDB reserves and Oracle does not get quoted
-        static readonly Regex Tokens = new Regex(@"'(?:[^']|'')*'|""[^""]*""|:(\w+)|\b(sql)\b", RegexOptions.IgnoreCase);
+        // string literals and quoted names are kept; ":name" becomes "@name"; words that MariaDB reserves and Oracle does not get quoted;
+        // "sysdate + n" adds n days
+        static readonly Regex Tokens = new Regex(@"'(?:[^']|'')*'|""[^""]*""|:(\w+)|\b(sql)\b|\bsysdate\s*\+\s*([\w.:]+(?:\s*[*/]\s*[\w.:]+)*)",
+            RegexOptions.IgnoreCase);
         static readonly Regex AlterSession = new Regex(@"^\s*alter\s+session\s+set\s+(\w+)\s*=\s*(.+?)\s*;?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
         readonly OracleParameterCollection parameters = new OracleParameterCollection();
@@ -69,7 +71,9 @@ namespace System.Data.OracleClient
         {
             Match alter = AlterSession.Match(sql);
             if (alter.Success) return $"CALL set_session_value('{alter.Groups[1].Value}', {alter.Groups[2].Value})";
-            return Tokens.Replace(sql, m => m.Groups[1].Success ? "@" + m.Groups[1].Value : m.Groups[2].Success ? "\"" + m.Value + "\"" : m.Value);
+            return Tokens.Replace(sql, m => m.Groups[1].Success ? "@" + m.Groups[1].Value : m.Groups[2].Success ? "\"" + m.Value + "\""
+                // Oracle's DATE keeps whole seconds
+                : m.Groups[3].Success ? $"sysdate + interval round(({Translate(m.Groups[3].Value)}) * 86400) second" : m.Value);
         }
 
         // a function (with a ReturnValue parameter) is selected; a procedure is called, its Output parameters read back from user variables
@@ -87,7 +91,10 @@ namespace System.Data.OracleClient
 
     public class OracleParameter : DbParameter
     {
-        public override DbType DbType { get; set; }
+        DbType? dbType;
+
+        // a DbType that was not set is taken from the Value
+        public override DbType DbType { get => dbType ?? FromValue(Value); set => dbType = value; }
         public override ParameterDirection Direction { get; set; } = ParameterDirection.Input;
         public override bool IsNullable { get; set; }
         public override string ParameterName { get; set; }
@@ -96,7 +103,13 @@ namespace System.Data.OracleClient
         public override bool SourceColumnNullMapping { get; set; }
         public override DataRowVersion SourceVersion { get; set; }
         public override object Value { get; set; }
-        public override void ResetDbType() => DbType = DbType.AnsiString;
+        public override void ResetDbType() => dbType = null;
+
+        static DbType FromValue(object value) => value switch
+        {
+            int _ => DbType.Int32, long _ => DbType.Int64, decimal _ => DbType.Decimal, double _ => DbType.Double,
+            DateTime _ => DbType.DateTime, byte[] _ => DbType.Binary, _ => DbType.AnsiString,
+        };
     }
 
     public class OracleDataAdapter : DbDataAdapter
