@@ -267,14 +267,15 @@ namespace DBLib.Tests
         public void GivesProviderSqlPieces(string provider)
         {
             var db = Servers.Open(provider);
-            string dual = db is OracleLib ? " from dual" : "";
+            bool oracle = db is OracleLib;
+            string dual = oracle ? " from dual" : "";
             Servers.Items(db, "pieces_" + provider, (1, "Brno", null));
             Assert.Equal("Brno-Brno", db.GetResult("select " + db.GetConcatString("name", "'-'", "name") + " from pieces_" + provider, null));
             DataRow row = db.GetDataTable("select " + db.GetSYSDATE() + " now, " + db.GetSYSDATE(5) + " later, " + db.GetSYSDATE() + " + 1 tomorrow, "
                 + db.GetDateStringFormat(new DateTime(2024, 2, 29, 13, 14, 15)) + " given, '" + db.ConvertToStringDB("it's") + "' quoted" + dual, null).Rows[0];
             DateTime now = (DateTime)row["now"];
             // T-SQL's 5/24/60/60 is 0 days
-            Assert.InRange(((DateTime)row["later"] - now).TotalSeconds, provider == "ORACLE" ? 5 : 0, provider == "ORACLE" ? 6 : 1);
+            Assert.InRange(((DateTime)row["later"] - now).TotalSeconds, oracle ? 5 : 0, oracle ? 6 : 1);
             Assert.InRange(((DateTime)row["tomorrow"] - now).TotalHours, 24, 24.001);
             Assert.Equal(new DateTime(2024, 2, 29, 13, 14, 15), row["given"]);
             Assert.Equal("it's", row["quoted"]);
