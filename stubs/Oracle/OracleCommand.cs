@@ -11,7 +11,7 @@ namespace System.Data.OracleClient
 {
     public class OracleCommand : DbCommand
     {
-        // string literals and quoted names are kept; ":name" becomes "@name"; words that MariaDB reserves and Oracle does not get quoted;
+        // string literals and quoted names are kept; ":name" becomes "@name " (MySqlConnector would read on past a dot); words that MariaDB reserves and Oracle does not get quoted;
         // "sysdate + n" adds n days
         static readonly Regex Tokens = new Regex(@"'(?:[^']|'')*'|""[^""]*""|:(\w+)|\b(sql)\b|\bsysdate\s*\+\s*([\w.:]+(?:\s*[*/]\s*[\w.:]+)*)",
             RegexOptions.IgnoreCase);
@@ -71,7 +71,7 @@ namespace System.Data.OracleClient
         {
             Match alter = AlterSession.Match(sql);
             if (alter.Success) return $"CALL set_session_value('{alter.Groups[1].Value}', {alter.Groups[2].Value})";
-            return Tokens.Replace(sql, m => m.Groups[1].Success ? "@" + m.Groups[1].Value : m.Groups[2].Success ? "\"" + m.Value + "\""
+            return Tokens.Replace(sql, m => m.Groups[1].Success ? "@" + m.Groups[1].Value + " " : m.Groups[2].Success ? "\"" + m.Value + "\""
                 // Oracle's DATE keeps whole seconds
                 : m.Groups[3].Success ? $"sysdate + interval round(({Translate(m.Groups[3].Value)}) * 86400) second" : m.Value);
         }
