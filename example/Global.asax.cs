@@ -18,6 +18,8 @@ namespace Example
             Db.CloseConnectionTS();
             Db.CloseConnectionDWH();
             Db.CloseConnectionWF();
+            Db.CloseConnectionKZ();
+            Db.CloseConnectionCOV();
         }
     }
 }

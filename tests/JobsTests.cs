@@ -56,6 +56,7 @@ namespace DBLib.Tests
             db.FillDataTable(filled, "select * from ora_read", null);
             Assert.Equal(4, filled.Rows.Count);
             Assert.Single(db.GetDataTable("select * from ora_read where id = @id", Params(db, "id", 2L)).Rows);
+            Assert.Equal("b@b.cz", db.GetResult("select name || '@b.cz' from ora_read where id = @id", Params(db, "id", 2L)));
         }
 
         [Theory, InlineData("ORACLE"), InlineData("MSSQL")]
@@ -192,6 +193,9 @@ namespace DBLib.Tests
             pc.Add("m", 3.25m);
             pc.Add("d", 2.5d);
             pc.Add("bytes", new byte[] { 1, 2 });
+            pc.Add("c", 'c');
+            pc.Add("out", "").Direction = ParameterDirection.InputOutput;
+            pc.Add("sized", "s").Size = 10;
             Assert.Equal("n|Int32|5", pc.ToString().Split(new[] { "\r\n" }, StringSplitOptions.None)[0]);
             string sql = "select concat_ws(',', @n, coalesce(@empty, 1), @ids, @lang, case when @now is not null then 1 end) from dual";
             Assert.Equal("5,1,1,2,cs,1", db.GetResult(sql, pc));
@@ -208,12 +212,12 @@ namespace DBLib.Tests
         {
             var db = Servers.Open("ORACLE");
             Servers.Items(db, "ora_cond", (1, "Žluťoučký", null), (2, "kůň", 1), (3, "pěl", 1), (4, "ódy", 2), (5, null, 2));
-            var where = new And(new GreaterEqual("id", 1), new Lower("id", 5), new LowerEqual("id", 4), new NotEquals("id", 3),
+            var where = new And(new GreaterEqual("t.id", 1), new Lower("id", 5), new LowerEqual("id", 4), new NotEquals("id", 3),
                 new Or(new Equals("parent_id", 1L), new Like("name", "ó%"), new AlwaysFalse()),
-                new In("id", new long[] { 1, 2, 4 }), new NotIn("id", 9L), new Between("id", 2, 4), new AlwaysTrue());
+                new In("t.id", new long[] { 1, 2, 4 }), new NotIn("t.id", 9L), new Between("t.id", 2, 4), new AlwaysTrue());
             var pc = new ParameterCollection(db);
             where.AddParameters(pc);
-            Assert.Equal(new[] { 2L, 4L }, Ids(db, "select id from ora_cond where" + where.GetFullTerm(true) + "order by id", pc));
+            Assert.Equal(new[] { 2L, 4L }, Ids(db, "select id from ora_cond t where" + where.GetFullTerm(true) + "order by id", pc));
 
             var sub = new Greater("parent_id", 1L) { SubSelect = "id in (select parent_id from ora_cond where " };
             var normalized = new LikeNormalized("name", "Žluť%");

@@ -53,6 +53,7 @@ namespace DBLib.Tests
             var pc = new ParameterCollection(db);
             pc.Add("bytes", new byte[] { 1, 2, 255 });
             pc.Add("time", new DateTime(2026, 5, 6, 7, 8, 9, DateTimeKind.Utc));
+            pc.Add("local", new DateTime(2026, 5, 6, 7, 8, 9));
             pc.Add("long", 1L << 40);
             pc.Add("int", -3);
             pc.Add("double", 0.25);
@@ -62,7 +63,8 @@ namespace DBLib.Tests
             pc.AddArray("multi", 1L, "two", 3.5m);
             var copy = new ParameterCollection(db);
             copy.FillFromSerialized(pc.GetSerialized());
-            Assert.Equal(pc.Parameters.Cast<DbParameter>().Select(p => (p.ParameterName, p.Value)), copy.Parameters.Cast<DbParameter>().Select(p => (p.ParameterName, p.Value)));
+            Assert.Equal(pc.Parameters.Cast<DbParameter>().Select(p => (p.ParameterName, p.Value, (p.Value as DateTime?)?.Kind)),
+                copy.Parameters.Cast<DbParameter>().Select(p => (p.ParameterName, p.Value, (p.Value as DateTime?)?.Kind)));
             Assert.Equal(ParameterDirection.InputOutput, copy.Parameters.Cast<DbParameter>().Single(p => p.ParameterName == "text").Direction);
             Assert.Equal(new object[] { 1L, "two", 3.5m }, ((DBMultiParameter)copy.Parameters.Cast<DbParameter>().Last()).Values);
 

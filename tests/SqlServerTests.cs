@@ -20,6 +20,7 @@ namespace DBLib.Tests
             pc.AddArray("ids", 1L, 3L);
             pc.Add("name", "c");
             Assert.Equal(new[] { 1L }, Ids(db, "select id from ms_read where id in (:ids) and name <> :name", pc));
+            Assert.Equal("12:30", db.GetResult("select '12:30' from ms_read where name = :name", Params(db, "name", "c")));
         }
 
         [Fact]

@@ -31,6 +31,7 @@ namespace DBLib.Tests
                 traced.IDUser = 77;
                 traced.GetResult("select 'x,y'" + (provider == "MSSQL" ? "" : " from dual"), null);
                 listener.WriteLine("free text");
+                listener.WriteLine("one, two, three, four, five, six, seven, eight");
             }
             finally
             {
@@ -39,6 +40,7 @@ namespace DBLib.Tests
             DataRow[] rows = target.GetDataTable("select operation, iduser, sql, pc, message, created from trace where name = @name", Params(target, "name", name)).Rows.Cast<DataRow>().ToArray();
             Assert.Contains(rows, r => r["operation"].Equals("GetResult") && ((string)r["sql"]).StartsWith("select 'x,y'") && Convert.ToInt64(r["iduser"]) == 77);
             Assert.Contains(rows, r => r["operation"] == DBNull.Value && r["message"].Equals("free text") && r["created"] is DateTime);
+            Assert.Contains(rows, r => r["operation"] == DBNull.Value && r["message"].Equals("one, two, three, four, five, six, seven, eight"));
             Assert.Contains(rows, r => r["operation"].Equals("OpenConnection") && r["pc"] == DBNull.Value);
         }
     }

@@ -183,7 +183,7 @@ namespace cz.belletix.db
             p.ParameterName = name;
 
             if (value != '\0')
-                p.Value = value;
+                p.Value = value.ToString();
             else
                 p.Value = System.DBNull.Value;
 
@@ -454,7 +454,9 @@ namespace cz.belletix.db
                 }
                 else
                 {
-                    cl.Add(p.ParameterName, p.Value);
+                    DbParameter c = cl.Add(p.ParameterName, p.Value);
+                    c.Direction = p.Direction;
+                    c.Size = p.Size;
                 }
             }
             return cl;
@@ -521,7 +523,7 @@ namespace cz.belletix.db
             else if (val is DateTime)
             {
                 type = "DateTime";
-                serialized = XmlConvert.ToString((DateTime)val, XmlDateTimeSerializationMode.Utc);
+                serialized = XmlConvert.ToString((DateTime)val, XmlDateTimeSerializationMode.RoundtripKind);
             }
             else if (val is long)
             {
@@ -595,7 +597,7 @@ namespace cz.belletix.db
                 case "byte[]":
                     return System.Convert.FromBase64String(val);
                 case "DateTime":
-                    return XmlConvert.ToDateTime(val, XmlDateTimeSerializationMode.Utc);
+                    return XmlConvert.ToDateTime(val, XmlDateTimeSerializationMode.RoundtripKind);
                 case "long":
                     return XmlConvert.ToInt64(val);
                 case "int":

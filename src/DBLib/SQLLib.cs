@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
+using System.Text.RegularExpressions;
 
 namespace cz.belletix.db {
     public class SQLLib : DBLib {
@@ -37,7 +38,7 @@ namespace cz.belletix.db {
         public override void FillCommandParameters(DbCommand command, ParameterCollection pc) {
             string sql = command.CommandText; //ke stringu prejmenujeme
 
-            sql = sql.Replace(':', '@');
+            sql = Regex.Replace(sql, "'[^']*'|:", m => m.Value == ":" ? "@" : m.Value); // literals stay as written
 
             foreach (DbParameter p in pc.Parameters) {
                 if (p is DBMultiParameter) {

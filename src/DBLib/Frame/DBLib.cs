@@ -186,6 +186,24 @@ namespace cz.belletix.isor.Frame
             }
         }
 
+        public static void CloseConnectionKZ()
+        {
+            cz.belletix.db.DBLib conn = HttpContext.Current.Items[ItemDbConnKZ] as cz.belletix.db.DBLib;
+            if (conn != null)
+            {
+                conn.Dispose();
+            }
+        }
+
+        public static void CloseConnectionCOV()
+        {
+            cz.belletix.db.DBLib conn = HttpContext.Current.Items[ItemDbConnCOV] as cz.belletix.db.DBLib;
+            if (conn != null)
+            {
+                conn.Dispose();
+            }
+        }
+
         private static string connectionString = "";
         private static string connectionStringRtl = "";
         private static string connectionStringTS = "";

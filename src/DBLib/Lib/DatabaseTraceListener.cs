@@ -39,7 +39,8 @@ namespace cz.belletix.db
         public override void WriteLine(string message)
         {
             String[] P = SplitCSV(message);
-            if (P.Length != 8)
+            decimal time;
+            if (P.Length != 8 || !Decimal.TryParse(P[4], NumberStyles.Float, CultureInfo.InvariantCulture, out time))
             {
 
                 ParameterCollection pc = new ParameterCollection(DB);
@@ -72,7 +73,7 @@ namespace cz.belletix.db
                 pc.AddLong("ticks", P[1]);
                 pc.AddString("operation", P[2]);
                 pc.AddLong("iduser", P[3]);
-                pc.Add("time", Decimal.Parse(P[4], NumberStyles.Float, CultureInfo.InvariantCulture));
+                pc.Add("time", time);
                 pc.Add("sql", P[5]);
                 pc.Add("pc", P[6]);
                 pc.Add("exception", P[7]);
