@@ -532,7 +532,6 @@ namespace cz.belletix.db {
 
 				foreach (DbParameter par in pc.Parameters) {
 					sb.Append(sep + par.ParameterName + " = ");
-					par.ParameterName = par.ParameterName;
 					sb.Append("@" + par.ParameterName);
 					sep = ", ";
 				}
@@ -556,7 +555,7 @@ namespace cz.belletix.db {
 				sb.Append(ss);
 				sb.Append(")");
 			}
-			int i = this.ExecuteNonQuery(sb.ToString(), pc);
+			ExecuteNonQuery(sb.ToString(), pc);
 			return idValue;
 		}
 

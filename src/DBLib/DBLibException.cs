@@ -40,9 +40,7 @@ namespace cz.belletix.db
         {
             get
             {
-                string j = base.StackTrace;
-                j += "\r\n" + Sql + "\r\n" + ParValues;
-                return j;
+                return base.StackTrace + "\r\n" + Sql + "\r\n" + ParValues;
             }
         }
 

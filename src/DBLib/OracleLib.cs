@@ -44,9 +44,7 @@ namespace cz.belletix.db {
         }
 
         protected override DbDataAdapter GetDataAdapter(DbCommand command) {
-            OracleDataAdapter oda =
-                new OracleDataAdapter(command as OracleCommand);
-            return oda;
+            return new OracleDataAdapter(command as OracleCommand);
         }
 
         public override DbParameter CreateParameter() {
@@ -74,7 +72,7 @@ namespace cz.belletix.db {
                 if (p is DBMultiParameter) {
                     DBMultiParameter multi = p as DBMultiParameter;
                     sql = sql.Replace(":" + multi.ParameterName, multi.GetInString(":"));
-                    DbParameter[] ep = ((DBMultiParameter)p).GetParameters();
+                    DbParameter[] ep = multi.GetParameters();
                     foreach (DbParameter px in ep) {
                         command.Parameters.Add(px);
                     }
@@ -82,7 +80,7 @@ namespace cz.belletix.db {
                     command.Parameters.Add(p);
                 }
             }
-            command.CommandText = sql.ToString();
+            command.CommandText = sql;
         }
 
 

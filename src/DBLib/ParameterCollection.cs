@@ -50,7 +50,7 @@ namespace cz.belletix.db
         {
             if (values.Length == 0)
             {
-                values = new object[] { default(object) };
+                values = new object[] { null };
             }
             DbParameter p = new DBMultiParameter(DB, name, values);
             mParameters.Add(p);

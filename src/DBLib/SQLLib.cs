@@ -32,7 +32,7 @@ namespace cz.belletix.db {
         }
 
         protected override DbDataAdapter GetDataAdapter(DbCommand command) {
-            return new SqlDataAdapter((command as SqlCommand));
+            return new SqlDataAdapter(command as SqlCommand);
         }
 
         public override void FillCommandParameters(DbCommand command, ParameterCollection pc) {
@@ -44,7 +44,7 @@ namespace cz.belletix.db {
                 if (p is DBMultiParameter) {
                     DBMultiParameter multi = p as DBMultiParameter;
                     sql = sql.Replace("@" + multi.ParameterName, multi.GetInString("@"));
-                    DbParameter[] ep = ((DBMultiParameter)p).GetParameters();
+                    DbParameter[] ep = multi.GetParameters();
                     foreach (DbParameter px in ep) {
                         command.Parameters.Add(px);
                     }
@@ -52,7 +52,7 @@ namespace cz.belletix.db {
                     command.Parameters.Add(p);
                 }
             }
-            command.CommandText = sql.ToString();
+            command.CommandText = sql;
         }
 
 

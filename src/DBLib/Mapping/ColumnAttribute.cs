@@ -42,7 +42,6 @@ namespace cz.belletix.db.Mapping
 
             PropertyInfo[] tprops = t.GetProperties();
 
-            colsAttrvalues = new Dictionary<string, PropertyInfo>();
             foreach (PropertyInfo prop in tprops)
             {
                 object[] objs = prop.GetCustomAttributes(typeof(ColumnAttribute), true);
