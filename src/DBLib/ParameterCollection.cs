@@ -14,14 +14,14 @@ namespace cz.belletix.db
     /// </summary>
     public class ParameterCollection
     {
-        private const string parameters = "ParameterCollection";
-        private const string parameter = "Param";
-        private const string nMultiple = "Multiple";
-        private const string mDirection = "Direction";
-        private const string mName = "Name";
-        private const string mValue = "Value";
-        private const string mType = "Type";
-        private const string mSize = "Size";
+        private const string XmlRoot = "ParameterCollection";
+        private const string XmlParam = "Param";
+        private const string XmlMultiple = "Multiple";
+        private const string XmlDirection = "Direction";
+        private const string XmlName = "Name";
+        private const string XmlValue = "Value";
+        private const string XmlType = "Type";
+        private const string XmlSize = "Size";
 
         /// <summary>
         /// Enumerace parametru
@@ -467,24 +467,24 @@ namespace cz.belletix.db
             StringBuilder str = new StringBuilder();
             XmlWriter writer = XmlWriter.Create(str);
             writer.WriteStartDocument();
-            writer.WriteStartElement(parameters);
+            writer.WriteStartElement(XmlRoot);
             foreach (DbParameter param in this.Parameters)
             {
-                writer.WriteStartElement(parameter);
-                writer.WriteAttributeString(mName, param.ParameterName);
-                writer.WriteAttributeString(mSize, param.Size.ToString());
+                writer.WriteStartElement(XmlParam);
+                writer.WriteAttributeString(XmlName, param.ParameterName);
+                writer.WriteAttributeString(XmlSize, param.Size.ToString());
 
                 string type = null;
                 string val = null;
                 if (param is DBMultiParameter)
                 {
                     DBMultiParameter multi = (DBMultiParameter)param;
-                    writer.WriteAttributeString(mDirection, nMultiple);
+                    writer.WriteAttributeString(XmlDirection, XmlMultiple);
                     foreach (object valObj in multi.Values)
                     {
                         this.SerializeValue(valObj, out type, out val);
-                        writer.WriteStartElement(mValue);
-                        writer.WriteAttributeString(mType, type);
+                        writer.WriteStartElement(XmlValue);
+                        writer.WriteAttributeString(XmlType, type);
                         writer.WriteString(val);
                         writer.WriteEndElement();
                     }
@@ -492,9 +492,9 @@ namespace cz.belletix.db
                 else
                 {
                     this.SerializeValue(param.Value, out type, out val);
-                    writer.WriteAttributeString(mDirection, param.Direction.ToString());
-                    writer.WriteStartElement(mValue);
-                    writer.WriteAttributeString(mType, type);
+                    writer.WriteAttributeString(XmlDirection, param.Direction.ToString());
+                    writer.WriteStartElement(XmlValue);
+                    writer.WriteAttributeString(XmlType, type);
                     writer.WriteString(val);
                     writer.WriteEndElement();
                 }
@@ -564,24 +564,24 @@ namespace cz.belletix.db
             doc.LoadXml(xmlString);
             foreach (XmlNode xmlPar in doc.DocumentElement.ChildNodes)
             {
-                switch (xmlPar.Attributes[mDirection].Value)
+                switch (xmlPar.Attributes[XmlDirection].Value)
                 {
-                    case nMultiple:
+                    case XmlMultiple:
                         List<object> multiVals = new List<object>();
                         foreach (XmlNode xmlVal in xmlPar.ChildNodes)
                         {
-                            multiVals.Add(this.DeserializeValue(xmlVal.Attributes[mType].Value, xmlVal.InnerText));
+                            multiVals.Add(this.DeserializeValue(xmlVal.Attributes[XmlType].Value, xmlVal.InnerText));
                         }
-                        var mp = new DBMultiParameter(DB, xmlPar.Attributes[mName].Value, multiVals.ToArray());
+                        var mp = new DBMultiParameter(DB, xmlPar.Attributes[XmlName].Value, multiVals.ToArray());
                         mParameters.Add(mp);
                         break;
                     default:
                         var par = DB.CreateParameter();
-                        par.Direction = (ParameterDirection)System.Enum.Parse(typeof(ParameterDirection), xmlPar.Attributes[mDirection].Value);
-                        par.ParameterName = xmlPar.Attributes[mName].Value;
+                        par.Direction = (ParameterDirection)System.Enum.Parse(typeof(ParameterDirection), xmlPar.Attributes[XmlDirection].Value);
+                        par.ParameterName = xmlPar.Attributes[XmlName].Value;
                         XmlNode valnode = xmlPar.ChildNodes[0];
-                        par.Value = this.DeserializeValue(valnode.Attributes[mType].Value, valnode.InnerText);
-                        par.Size = int.Parse(xmlPar.Attributes[mSize].Value);
+                        par.Value = this.DeserializeValue(valnode.Attributes[XmlType].Value, valnode.InnerText);
+                        par.Size = int.Parse(xmlPar.Attributes[XmlSize].Value);
                         mParameters.Add(par);
                         break;
                 }
