@@ -255,25 +255,25 @@ namespace cz.belletix.db {
 		}
 
 		public virtual DataTable GetHierarchy(string sql, ParameterCollection pc, string nodeOrderBy, string parentToChildColumn, string childToParentColumn, object startsWith) {
-			string starsWith = "";
+			string startsWithQuery = "";
 			ParameterCollection pcStartWith = new ParameterCollection(this);
 			if (startsWith != null) {
 				if (startsWith != DBNull.Value) {
 					if (this is OracleLib) {
-						starsWith = "select @par_startsWith from dual";
+						startsWithQuery = "select @par_startsWith from dual";
 					} else {
-						starsWith = "select @par_startsWith";
+						startsWithQuery = "select @par_startsWith";
 					}
 					pcStartWith.Add("par_startsWith", startsWith);
 				} else {
 					if (this is OracleLib) {
-						starsWith = "NULL";
+						startsWithQuery = "NULL";
 					} else {
-						starsWith = "NULL";
+						startsWithQuery = "NULL";
 					}
 				}
 			}
-			return GetHierarchy(sql, pc, nodeOrderBy, parentToChildColumn, childToParentColumn, starsWith, pcStartWith);
+			return GetHierarchy(sql, pc, nodeOrderBy, parentToChildColumn, childToParentColumn, startsWithQuery, pcStartWith);
 		}
 
 		/// <summary>
@@ -340,17 +340,17 @@ namespace cz.belletix.db {
 
 		public virtual long GetLongResult(string sql, ParameterCollection pc) {
 			string res = GetResult(sql, pc);
-			long OUT;
-			if (long.TryParse(res, out OUT))
-				return OUT;
+			long result;
+			if (long.TryParse(res, out result))
+				return result;
 			else
 				return long.MinValue;
 		}
 
 		public virtual decimal GetDecimalResult(string sql, ParameterCollection pc) {
 			string res = GetResult(sql, pc);
-			Decimal O;
-			if (Decimal.TryParse(res, out O)) return O;
+			Decimal result;
+			if (Decimal.TryParse(res, out result)) return result;
 			else return Decimal.MinValue;
 		}
 
