@@ -39,11 +39,11 @@ namespace cz.belletix.db {
 
                 if (_lastItem != null) _lastItem.EndDate = n;
 
-                SQLInfo _new = new SQLInfo(name, sql, pc);
-                _new.StartDate = n;
-                _items.Add(_new);
+                SQLInfo item = new SQLInfo(name, sql, pc);
+                item.StartDate = n;
+                _items.Add(item);
 
-                _lastItem = _new;
+                _lastItem = item;
 
                 if (_startDate == DateTime.MinValue)
                     _startDate = n;

@@ -38,9 +38,9 @@ namespace cz.belletix.db
         /// <param name="message">Zpráva</param>
         public override void WriteLine(string message)
         {
-            String[] P = SplitCSV(message);
+            String[] fields = SplitCSV(message);
             decimal time;
-            if (P.Length != 8 || !Decimal.TryParse(P[4], NumberStyles.Float, CultureInfo.InvariantCulture, out time))
+            if (fields.Length != 8 || !Decimal.TryParse(fields[4], NumberStyles.Float, CultureInfo.InvariantCulture, out time))
             {
 
                 ParameterCollection pc = new ParameterCollection(DB);
@@ -65,18 +65,18 @@ namespace cz.belletix.db
                 pc.Add("msg", message);
                 pc.Add("name", Name);
 
-                if (P[0].StartsWith(":"))
+                if (fields[0].StartsWith(":"))
                 {
-                    P[0] = P[0].Substring(1).Trim();
+                    fields[0] = fields[0].Substring(1).Trim();
                 }
-                pc.AddLong("hash", P[0]);
-                pc.AddLong("ticks", P[1]);
-                pc.AddString("operation", P[2]);
-                pc.AddLong("iduser", P[3]);
+                pc.AddLong("hash", fields[0]);
+                pc.AddLong("ticks", fields[1]);
+                pc.AddString("operation", fields[2]);
+                pc.AddLong("iduser", fields[3]);
                 pc.Add("time", time);
-                pc.Add("sql", P[5]);
-                pc.Add("pc", P[6]);
-                pc.Add("exception", P[7]);
+                pc.Add("sql", fields[5]);
+                pc.Add("pc", fields[6]);
+                pc.Add("exception", fields[7]);
 
                 if (DB is OracleLib)
                 {
