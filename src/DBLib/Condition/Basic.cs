@@ -31,7 +31,7 @@ namespace cz.belletix.db.Condition
         public SingleParamCondition(string FieldName, object value) : base(FieldName)
         {
             this.value = value;
-            mParamName = FieldName.Replace('.', '_') + GetHashCode() ;
+            mParamName = ParamFieldName + GetHashCode() ;
         }
         public SingleParamCondition(string FieldName, string ParamName, object value)
             : base(FieldName)
@@ -170,7 +170,7 @@ namespace cz.belletix.db.Condition
         }
         private string GetName(int num)
         {
-            return FieldName.Replace('.', '_') + "_" + num+"_"+GetHashCode();
+            return ParamFieldName + "_" + num+"_"+GetHashCode();
         }
         public override void AddParameters(ParameterCollection toCollection)
         {

@@ -17,11 +17,11 @@ namespace cz.belletix.db.Condition {
         }
 
         private string minParamName {
-            get { return "min" + FieldName.Replace('.', '_') + GetHashCode(); }
+            get { return "min" + ParamFieldName + GetHashCode(); }
         }
 
         private string maxParamName {
-            get { return "max" + FieldName.Replace('.', '_') + GetHashCode(); }
+            get { return "max" + ParamFieldName + GetHashCode(); }
         }
 
         public Between(string FieldName, object minValue, object maxValue)

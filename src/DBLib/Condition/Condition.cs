@@ -44,6 +44,12 @@ namespace cz.belletix.db.Condition
             return "";
         }
 
+        // the field name as it may stand in a parameter name, which takes no dots
+        protected string ParamFieldName
+        {
+            get { return mFieldName.Replace('.', '_'); }
+        }
+
         // the hash code is part of parameter names, so it must not be negative
         public override int GetHashCode()
         {

@@ -35,7 +35,7 @@ namespace cz.belletix.db.Condition {
         }
 
         private string GetName(int num) {
-            return FieldName.Replace('.', '_') + "_" + num + "_" + GetHashCode();
+            return ParamFieldName + "_" + num + "_" + GetHashCode();
         }
 
         /// <summary>
