@@ -8,6 +8,7 @@ using System.Text;
 using System.Data;
 using System.Data.Common;
 using System.Globalization;
+using System.Text.RegularExpressions;
 using cz.belletix.db.Mapping;
 
 namespace cz.belletix.db {
@@ -449,6 +450,11 @@ namespace cz.belletix.db {
 			} else {
 				throw new Exception("Unimplemented");
 			}
+		}
+
+		// replaces a bind prefix in the SQL; string literals stay as written
+		protected static string ReplaceOutsideLiterals(string sql, string from, string to) {
+			return Regex.Replace(sql, "'[^']*'|" + Regex.Escape(from), m => m.Value == from ? to : m.Value);
 		}
 
 		internal void PrepareCommand(DbCommand cmd) {

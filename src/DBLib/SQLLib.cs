@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
-using System.Text.RegularExpressions;
 
 namespace cz.belletix.db {
     public class SQLLib : DBLib {
@@ -38,7 +37,7 @@ namespace cz.belletix.db {
         public override void FillCommandParameters(DbCommand command, ParameterCollection pc) {
             string sql = command.CommandText; //ke stringu prejmenujeme
 
-            sql = Regex.Replace(sql, "'[^']*'|:", m => m.Value == ":" ? "@" : m.Value); // literals stay as written
+            sql = ReplaceOutsideLiterals(sql, ":", "@");
 
             foreach (DbParameter p in pc.Parameters) {
                 if (p is DBMultiParameter) {
