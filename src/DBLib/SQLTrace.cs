@@ -21,6 +21,7 @@ namespace cz.belletix.db {
         public SQLTrace(DBLib db) {
             if (db == null) throw new ArgumentNullException("db");
 
+            _db = db;
             _startDate = DateTime.MinValue;
             _endDate = DateTime.MinValue;
             _items = new List<SQLInfo>();
